@@ -1,6 +1,5 @@
 using CalbeTia.Dal.Entities;
 using CalbeTia.Dal.Repository;
-using CalbeTia.OpHistories;
 using CalbeTia.OpResults;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Options;

@@ -3,7 +3,6 @@ using System.Threading.Tasks;
 using System.Collections.Generic;
 using CalbeTia.Dal.Repository;
 using Microsoft.Extensions.Options;
-using CalbeTia.OpHistories;
 using System.Linq.Expressions;
 using System.Linq;
 using System;
