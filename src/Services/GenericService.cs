@@ -40,9 +40,9 @@ namespace CalbeTia.Dal.Services
 
             // The repository result is returned as the success value; an empty or failing insert
             // surfaces only as an exception from the repository.
-            var id = await this.Repository.AddAsync(entity, saveChanges);
+            var added = await this.Repository.AddAsync(entity, saveChanges);
             //service不做数据完整性校验的设计
-            return new SucceededOpResult<TEntity>(id);
+            return new SucceededOpResult<TEntity>(added);
         }
 
         public virtual async Task<OpResult<IEnumerable<TEntity>>> AddRangeAsync(IEnumerable<TEntity> entities, bool saveChanges = true)
