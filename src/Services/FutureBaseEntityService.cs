@@ -81,22 +81,21 @@ namespace CalbeTia.Dal.Services
             // Loaded without tracking, so the soft-delete flag below reaches the database only
             // through the explicit UpdateAsync call.
             var entity = await Repository.GetByIdAsNoTrackingAsync(id);
-            TEntity? ans = entity;
             OpResult<TEntity>? opRes;
 
             // A missing id yields a not-found result, not a failure, and nothing is written.
-            if (ans == null)
+            if (entity == null)
             {
                 opRes = new NotFoundOpResult<TEntity>();
 
             }
             else
             {
-                ans.IsDeleted = true;
+                entity.IsDeleted = true;
 
-                await Repository.UpdateAsync(ans, saveChanges);
+                await Repository.UpdateAsync(entity, saveChanges);
 
-                opRes = new SucceededOpResult<TEntity>(ans);
+                opRes = new SucceededOpResult<TEntity>(entity);
                
             }
 
